@@ -13,8 +13,8 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using MelrerexLicenseCore;
-using Melrerex.Shared;
+using SafirLicenseCore;
+using Safir.Shared;
 using Path = System.IO.Path;
 
 namespace RenmeVio;
@@ -60,10 +60,10 @@ public partial class MainWindow : Window
                 {
                     LoadStore();
                     // This is replaced with the Id the API returns once the sync finishes.
-                    TxtDeviceId.Text = "ID: " + MelrerexLicense.GetDeviceId();
+                    TxtDeviceId.Text = "ID: " + SafirLicense.GetDeviceId();
                     // The first state comes only from the local licence, so the app works offline
                     // until the API answers.
-                    SetLicenseState(MelrerexLicense.HasUsableLicense(AppName), "Lisans kontrol ediliyor...");
+                    SetLicenseState(SafirLicense.HasUsableLicense(AppName), "Lisans kontrol ediliyor...");
                     ShowModule(_licenseUnlocked ? "Dashboard" : "License");
                     // Started without awaiting, so the window shows at once from the local licence
                     // check. The API result then adjusts the state when it arrives.
@@ -199,12 +199,12 @@ public partial class MainWindow : Window
     /// <summary>
     /// Applies an API reply, while the local licence decides whether the app is unlocked.
     /// </summary>
-    private void SetLicenseStateFromApiResult(MelrerexApiPingResult result)
+    private void SetLicenseStateFromApiResult(SafirApiPingResult result)
     {
         // Only the locally stored licence decides whether the app unlocks. An API reply that
         // reports an active licence still leaves the app locked until a local record exists, and
         // the status text then says a local record is needed.
-        var localUnlocked = MelrerexLicense.HasUsableLicense(AppName);
+        var localUnlocked = SafirLicense.HasUsableLicense(AppName);
         var status = result.LicenseActive && !localUnlocked
             ? result.Status + " | Lokal kayıt gerekli"
             : result.Status;
@@ -1467,7 +1467,7 @@ public partial class MainWindow : Window
             $"RenmeVio Lisans Durumu\n" +
             $"{new string('-', 50)}\n" +
             $"Uygulama       : RenmeVio {AppVersion}\n" +
-            $"Cihaz Kimliği  : {MelrerexLicense.GetDeviceId()}\n" +
+            $"Cihaz Kimliği  : {SafirLicense.GetDeviceId()}\n" +
             $"Kullanım       : {(_licenseUnlocked ? "AÇIK" : "KİLİTLİ")}\n" +
             $"API Durumu     : {TxtApiStatus.Text}\n\n" +
             "Lisans yoksa veya deneme süresi bittiyse sistem soft-lock moduna geçer, klinik işlemleri yapılamaz.");
