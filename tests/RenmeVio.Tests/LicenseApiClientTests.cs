@@ -14,7 +14,7 @@ public sealed class LicenseApiServer : IDisposable
 {
     private readonly Process _process;
 
-    public string BaseUrl { get; } = "http://127.0.0.1:" + LicenseApiClientTests.FreePort();
+    public string BaseUrl { get; } = LicenseApiClientTests.FreeLoopbackUrl();
 
     public LicenseApiServer()
     {
@@ -59,13 +59,16 @@ public sealed class LicenseApiClientTests(LicenseApiServer server) : IClassFixtu
 {
     private const string AppVersion = "2.6.2";
 
-    public static int FreePort()
+    /// <summary>
+    /// An address on a loopback port that nothing listens on when it is handed out.
+    /// </summary>
+    public static string FreeLoopbackUrl()
     {
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
-        return port;
+        return "http://127.0.0.1:" + port;
     }
 
     private static RenmeVioApiClient ClientFor(string baseUrl)
@@ -73,8 +76,6 @@ public sealed class LicenseApiClientTests(LicenseApiServer server) : IClassFixtu
         File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "safir-api.json"), JsonSerializer.Serialize(new { BaseUrl = baseUrl }));
         return new RenmeVioApiClient();
     }
-
-    private static string NothingListening() => "http://127.0.0.1:" + FreePort();
 
     [Fact]
     public async Task ApiCheck_AgainstStandIn_ConnectsAndReportsNoLicence()
@@ -91,7 +92,7 @@ public sealed class LicenseApiClientTests(LicenseApiServer server) : IClassFixtu
     [Fact]
     public async Task ApiCheck_WithNothingListening_FallsBackToLocalMode()
     {
-        var result = await ClientFor(NothingListening()).RegisterAndVerifyAsync(AppVersion);
+        var result = await ClientFor(FreeLoopbackUrl()).RegisterAndVerifyAsync(AppVersion);
 
         Assert.False(result.Connected);
         Assert.Equal("API: çevrim dışı, lokal mod", result.Status);
@@ -118,7 +119,7 @@ public sealed class LicenseApiClientTests(LicenseApiServer server) : IClassFixtu
     [Fact]
     public async Task Trial_WithNothingListening_LocalFallbackIsRefused()
     {
-        var result = await ClientFor(NothingListening()).StartTrialAsync("Ayşe Yılmaz", "ayse@example.com", "0500 000 00 00", AppVersion);
+        var result = await ClientFor(FreeLoopbackUrl()).StartTrialAsync("Ayşe Yılmaz", "ayse@example.com", "0500 000 00 00", AppVersion);
 
         Assert.False(result.LicenseActive);
         Assert.Equal("Kayıt bilgileri geçersiz.", result.Status);
