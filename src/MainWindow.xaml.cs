@@ -1389,14 +1389,14 @@ public partial class MainWindow : Window
         var headerText = new StackPanel();
         headerText.Children.Add(new TextBlock { Text = "Melrerex Suite", FontSize = 26, FontWeight = FontWeights.Black, Foreground = Brushes.White });
         // The developer details shown here are fixed text.
-        headerText.Children.Add(new TextBlock { Text = "C# WPF Masa�st� Uygulama", Foreground = Brush("#94A3B8"), Margin = new Thickness(0, 4, 0, 0) });
+        headerText.Children.Add(new TextBlock { Text = "C# WPF Masaüstü Uygulama", Foreground = Brush("#94A3B8"), Margin = new Thickness(0, 4, 0, 0) });
         headerPanel.Children.Add(headerText);
         container.Children.Add(headerPanel);
 
-        AddDevInfoCard(container, "GEL��T�R�C�", "Deniz Ersoy");
+        AddDevInfoCard(container, "GELİŞTİRİCİ", "Deniz Ersoy");
         AddDevInfoCard(container, "E-POSTA", "developer@studio.example");
         AddDevInfoCard(container, "TELEFON", "0500 000 00 00");
-        AddDevInfoCard(container, "WEB S�TES�", "www.studio.example");
+        AddDevInfoCard(container, "WEB SİTESİ", "www.studio.example");
 
         var footerCard = new Border
         {
@@ -1411,7 +1411,7 @@ public partial class MainWindow : Window
         footerStack.Children.Add(new TextBlock { Text = "© 2026 Melrerex Suite - Tüm Hakları Saklıdır. Melrerex Suite tarafından geliştirilmiştir.", Foreground = Brushes.White, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10) });
         footerStack.Children.Add(new TextBlock { Text = "www.studio.example", Foreground = Brush("#10B981"), FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 10) });
         footerStack.Children.Add(new TextBlock { Text = "C#, Python, C++ ve özel yazılım projeleri geliştirmek için bizimle iletişime geçebilirsiniz.", Foreground = Brush("#94A3B8"), TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 0, 0, 10) });
-        footerStack.Children.Add(new TextBlock { Text = "�leti�im: developer@studio.example", Foreground = Brush("#94A3B8") });
+        footerStack.Children.Add(new TextBlock { Text = "İletişim: developer@studio.example", Foreground = Brush("#94A3B8") });
         footerStack.Children.Add(new TextBlock { Text = "0500 000 00 00", Foreground = Brush("#94A3B8") });
         footerCard.Child = footerStack;
         container.Children.Add(footerCard);
