@@ -39,6 +39,7 @@ public partial class MainWindow : Window
     private readonly JsonSerializerOptions _jsonOptions = new() { WriteIndented = true, PropertyNameCaseInsensitive = true };
     private readonly RenmeVioApiClient _apiClient = new();
     private RenmeVioStore _store = new();
+    private bool _storeLoadFailed;
     private string _currentModule = "Dashboard";
     private DataGrid? _activeGrid;
     private readonly Dictionary<string, Control> _inputs = new();
@@ -400,10 +401,14 @@ public partial class MainWindow : Window
             double.TryParse(Value("TargetWeight"), out var target);
             int.TryParse(Value("Age"), out var age);
 
+            // The Id also passes every PatientId still held by a deleted patient's records, so a
+            // new patient never takes over those records.
+            var patientId = _store.Measurements.Select(x => x.PatientId).Concat(_store.DietPlans.Select(x => x.PatientId)).Concat(_store.Appointments.Select(x => x.PatientId))
+                .Concat(_store.Payments.Select(x => x.PatientId)).Concat(_store.Reminders.Select(x => x.PatientId)).Append(NextId(_store.Patients) - 1).Max() + 1;
             var patient = new Patient
             {
-                Id = NextId(_store.Patients),
-                PatientNo = "PAT-" + DateTime.Now.ToString("yyMMdd") + NextId(_store.Patients).ToString("D3"),
+                Id = patientId,
+                PatientNo = "PAT-" + DateTime.Now.ToString("yyMMdd") + patientId.ToString("D3"),
                 FullName = name,
                 Phone = Value("Phone"),
                 Email = Value("Email"),
@@ -423,8 +428,8 @@ public partial class MainWindow : Window
 
             _store.Patients.Add(patient);
             AddEvent("Danışan Kaydı", patient.FullName);
-            SaveStore();
-            MessageBox.Show("Danışan başarıyla kaydedildi.", AppName);
+            if (SaveStore())
+                MessageBox.Show("Danışan başarıyla kaydedildi.", AppName);
             ShowModule("Patients");
         }));
         root.Children.Add(Card(form, 0));
@@ -688,8 +693,8 @@ public partial class MainWindow : Window
             };
             _store.DietPlans.Add(plan);
             AddEvent("Diyet Programı", $"{patient.FullName} - {plan.PlanName}");
-            SaveStore();
-            MessageBox.Show("Diyet listesi başarıyla kaydedildi.", AppName);
+            if (SaveStore())
+                MessageBox.Show("Diyet listesi başarıyla kaydedildi.", AppName);
             ShowModule("DietPlans");
         }));
 
@@ -1233,7 +1238,7 @@ public partial class MainWindow : Window
             }
 
             // Saving first makes the exported copy match the data currently in memory.
-            SaveStore();
+            if (!SaveStore()) return;
             // Copying with overwrite set replaces an existing file the user chose in the dialog.
             File.Copy(_dataPath, dlg.FileName, true);
             MessageBox.Show("Yedek oluşturuldu.", AppName);
@@ -1366,8 +1371,8 @@ public partial class MainWindow : Window
             _store.Settings.ClinicName = Value("ClinicName");
             _store.Settings.DietitianName = Value("DietitianName");
             _store.Settings.Phone = Value("Phone");
-            SaveStore();
-            MessageBox.Show("Ayarlar kaydedildi.", AppName);
+            if (SaveStore())
+                MessageBox.Show("Ayarlar kaydedildi.", AppName);
         }));
         root.Children.Add(Card(form, 0));
         return root;
@@ -1531,7 +1536,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Loads the store from renmevio.json next to the executable. A missing file keeps the empty
-    /// store from the field initializer. Any read or parse failure also starts with an empty store.
+    /// store from the field initializer. A read or parse failure starts with an empty store, tells
+    /// the user, and keeps SaveStore from writing that empty store over the data file.
     /// </summary>
     private void LoadStore()
     {
@@ -1554,25 +1560,31 @@ public partial class MainWindow : Window
                 catch { /* ignore I/O errors on backups */ }
             }
         }
-        catch
+        catch (Exception ex)
         {
             _store = new RenmeVioStore();
+            _storeLoadFailed = true;
+            MessageBox.Show("Veri dosyası okunamadı; program boş açıldı ve bu oturumda dosyanın üzerine kayıt yapılmayacak:\n" + ex.Message, AppName, MessageBoxButton.OK, MessageBoxImage.Error);
         }
     }
 
     /// <summary>
-    /// Serializes the whole store over the data file on each call. Write errors are swallowed, so
-    /// the in-memory data stays valid for the session even when it was not saved.
+    /// Serializes the whole store over the data file on each call. A write error, or a data file
+    /// that failed to load, is shown to the user and gives false; the in-memory data stays usable
+    /// for the session even when it was not saved.
     /// </summary>
-    private void SaveStore()
+    private bool SaveStore()
     {
         try
         {
+            if (_storeLoadFailed) throw new IOException("Veri dosyası açılışta okunamadığı için üzerine yazılmadı.");
             File.WriteAllText(_dataPath, JsonSerializer.Serialize(_store, _jsonOptions));
+            return true;
         }
-        catch
+        catch (Exception ex)
         {
-            // Data folder may be read-only; UI still remains usable for the session.
+            MessageBox.Show("Veriler kaydedilemedi:\n" + ex.Message, AppName, MessageBoxButton.OK, MessageBoxImage.Error);
+            return false;
         }
     }
 
