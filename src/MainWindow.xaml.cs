@@ -314,14 +314,14 @@ public partial class MainWindow : Window
         apptBox.Children.Add(DataGridFor(todaysAppts));
         lower.Children.Add(Card(apptBox, 0));
 
-        var mealBox = new StackPanel { Margin = new Thickness(10, 0, 0, 0) };
-        mealBox.Children.Add(new TextBlock { Text = "Son Vücut Analizleri", Foreground = Brush("#38BDF8"), FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 8) });
+        var measurementBox = new StackPanel { Margin = new Thickness(10, 0, 0, 0) };
+        measurementBox.Children.Add(new TextBlock { Text = "Son Vücut Analizleri", Foreground = Brush("#38BDF8"), FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 8) });
         // The ten most recent measurements are the ten highest Ids, which follow insertion order.
         var recentMeasurements = _store.Measurements.OrderByDescending(x => x.Id).Take(10).ToList();
-        mealBox.Children.Add(DataGridFor(recentMeasurements));
-        var mealBorder = Card(mealBox, 0);
-        Grid.SetColumn(mealBorder, 1);
-        lower.Children.Add(mealBorder);
+        measurementBox.Children.Add(DataGridFor(recentMeasurements));
+        var measurementBorder = Card(measurementBox, 0);
+        Grid.SetColumn(measurementBorder, 1);
+        lower.Children.Add(measurementBorder);
         Grid.SetRow(lower, 1);
         root.Children.Add(lower);
 
