@@ -74,14 +74,14 @@ public partial class MainWindow : Window
                 {
                     // Writes the error to crash_log.txt, replacing any earlier log, then rethrows
                     // so the failure is not swallowed.
-                    System.IO.File.WriteAllText(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "crash_log.txt"), "MainWindow_Loaded error: " + ex.ToString());
+                    File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "crash_log.txt"), "MainWindow_Loaded error: " + ex.ToString());
                     throw;
                 }
             };
         }
         catch (Exception ex)
         {
-            System.IO.File.WriteAllText(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "crash_log.txt"), "MainWindow_Constructor error: " + ex.ToString());
+            File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "crash_log.txt"), "MainWindow_Constructor error: " + ex.ToString());
             throw;
         }
     }
@@ -904,7 +904,7 @@ public partial class MainWindow : Window
         // Search text live-filtering
         if (_inputs.TryGetValue("SearchQuery", out var searchCtrl) && searchCtrl is TextBox searchBox)
         {
-            searchBox.TextChanged += (s, ev) =>
+            searchBox.TextChanged += (_, _) =>
             {
                 // Filters on name or category, ignoring case. A box still showing its placeholder
                 // counts as an empty query, which lists every food.
@@ -977,7 +977,7 @@ public partial class MainWindow : Window
             if (_activeGrid?.SelectedItem is Appointment appt)
             {
                 // Asks for confirmation before an appointment is deleted.
-                if (MessageBox.Show($"Randevu silinecek. Emin misiniz?", AppName, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+                if (MessageBox.Show("Randevu silinecek. Emin misiniz?", AppName, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 {
                     // The reminder list is separate, so reminders about this appointment are not
                     // removed.
@@ -1063,7 +1063,7 @@ public partial class MainWindow : Window
 
             if (_activeGrid?.SelectedItem is Payment pay)
             {
-                if (MessageBox.Show($"Ödeme silinecek. Emin misiniz?", AppName, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+                if (MessageBox.Show("Ödeme silinecek. Emin misiniz?", AppName, MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 {
                     // Removing a payment also removes it from the dashboard income and the report
                     // totals.
@@ -1315,8 +1315,7 @@ public partial class MainWindow : Window
         var chartBox = new StackPanel { Margin = new Thickness(0, 10, 0, 0) };
         chartBox.Children.Add(new TextBlock { Text = "Genel Kilo Değişimi İstatistiği", Foreground = Brush("#10B981"), FontWeight = FontWeights.Bold, Margin = new Thickness(0, 0, 0, 15) });
         // Plots every measurement of every patient in insertion order as one series.
-        var globalWeightChart = DrawBasicChart(_store.Measurements.OrderBy(x => x.Id).Select(x => x.Weight).ToList(), "#10B981");
-        chartBox.Children.Add(globalWeightChart);
+        chartBox.Children.Add(DrawBasicChart(_store.Measurements.OrderBy(x => x.Id).Select(x => x.Weight).ToList(), "#10B981"));
         var reportGrid = new Grid();
         reportGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         reportGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
